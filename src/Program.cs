@@ -17,10 +17,10 @@ namespace FruitDeliveryUpd
         [STAThread]
         static void Main()
         {
-            // The trailing backslash is required because paths are built by plain concatenation
+            // The trailing separator is required because paths are built by plain concatenation
             // and compared with it in sajatdeliveryk.
-            string exeDir = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + "\\";
-            string updateDir = exeDir + "update\\";
+            string exeDir = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + Path.DirectorySeparatorChar;
+            string updateDir = exeDir + "update" + Path.DirectorySeparatorChar;
 
             try
             {
@@ -32,7 +32,7 @@ namespace FruitDeliveryUpd
 
                     foreach (string forras in Directory.GetFiles(updateDir, "*", SearchOption.AllDirectories))
                     {
-                        // updateDir ends with a backslash, so this yields a path relative to the
+                        // updateDir ends with a separator, so this yields a path relative to the
                         // update folder, usable under exeDir.
                         string relativ = forras.Substring(updateDir.Length);
 
@@ -126,7 +126,7 @@ namespace FruitDeliveryUpd
                 try
                 {
                     return string.Equals(
-                        Path.GetDirectoryName(p.MainModule.FileName) + "\\",
+                        Path.GetDirectoryName(p.MainModule.FileName) + Path.DirectorySeparatorChar,
                         exeDir,
                         StringComparison.OrdinalIgnoreCase);
                 }

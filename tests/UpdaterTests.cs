@@ -34,11 +34,16 @@ namespace FruitDeliveryUpd.Tests
             return Process.Start(new ProcessStartInfo(fileName, arguments) { WorkingDirectory = workingDir, UseShellExecute = false });
         }
 
-        // runs the updater as the application starts it, then ends the stand-in that it started
-        static string runUpdater(string dir)
+        // runs the updater as the application starts it
+        static void runUpdater(string dir)
         {
             using (Process updater = start("mono", "FruitDeliveryUpd.exe", dir))
                 Assert.True(updater.WaitForExit(120000));
+        }
+
+        // waits for the stand-in that the updater started, ends it and returns its log
+        static string restarted(string dir)
+        {
             string log = Path.Combine(dir, "delivery.log"), text = "";
             for (int i = 0; i < 100 && !text.Contains("/frissitve"); i++)
             {
@@ -71,7 +76,8 @@ namespace FruitDeliveryUpd.Tests
             write(dir, "update/data.db", "new db");
             write(dir, "update/store.bin", "new store");
 
-            Assert.Equal("/frissitve" + Environment.NewLine, runUpdater(dir));
+            runUpdater(dir);
+            Assert.Equal("/frissitve" + Environment.NewLine, restarted(dir));
 
             Assert.Equal("new", File.ReadAllText(Path.Combine(dir, "a.txt")));
             Assert.Equal("sub", File.ReadAllText(Path.Combine(dir, "sub/b.txt")));
@@ -92,7 +98,8 @@ namespace FruitDeliveryUpd.Tests
             write(dir, "sub", "a file where the update wants a folder");
             write(dir, "update/sub/x.txt", "x");
 
-            Assert.Equal("/frissitve" + Environment.NewLine, runUpdater(dir));
+            runUpdater(dir);
+            Assert.Equal("/frissitve" + Environment.NewLine, restarted(dir));
 
             Assert.Contains("Frissítő hiba: ", File.ReadAllText(Path.Combine(dir, "update.log")));
             Assert.True(File.Exists(Path.Combine(dir, "update/sub/x.txt")));
@@ -110,11 +117,11 @@ namespace FruitDeliveryUpd.Tests
             try
             {
                 Stopwatch sw = Stopwatch.StartNew();
-                string log = runUpdater(dir);
+                runUpdater(dir);
+                bool waited = sw.Elapsed >= TimeSpan.FromSeconds(30), ownKilled = own.HasExited, foreignLeft = !foreign.HasExited;
+                string log = restarted(dir);
 
-                Assert.True(sw.Elapsed >= TimeSpan.FromSeconds(30));
-                Assert.True(own.HasExited);
-                Assert.False(foreign.HasExited);
+                Assert.True(waited && ownKilled && foreignLeft);
                 Assert.Equal("own" + Environment.NewLine + "/frissitve" + Environment.NewLine, log);
                 Assert.Equal("new", File.ReadAllText(Path.Combine(dir, "a.txt")));
             }

@@ -156,7 +156,7 @@ namespace FruitDeliveryUpd
 
                 using (FileStream fs = new FileStream(fajl, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
                 {
-                    if (fs.Read(fejlec, 0, 16) < 16)
+                    if (fs.Read(fejlec, 0, fejlec.Length) < fejlec.Length)
                         return false;
                 }
 

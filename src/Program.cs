@@ -175,9 +175,7 @@ namespace FruitDeliveryUpd
         static void masolas(string forras, string cel)
         {
             // a Delivery elengedett lockja utan par ms-mal szabadul fel
-            int proba;
-
-            for (proba = 1; ; proba++)
+            for (int proba = 1; ; proba++)
             {
                 try
                 {
